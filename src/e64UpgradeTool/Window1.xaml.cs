@@ -150,9 +150,11 @@ namespace e64UpgradeTool
             else
             {
                 // Each path below must call VersionChecked exactly once; otherwise the worker
-                // stays blocked in CheckVersion.
+                // stays blocked in CheckVersion. The flag is taken first, as ticks still arrive
+                // while a message box is open and would ask again.
                 if (context.checkVersion)
                 {
+                    context.checkVersion = false;
                     if (!context.versionValid)
                     {
                         MessageBoxResult result = MessageBox.Show("Version not available\nUpgrade Anyway?", "Current Firmware Version", MessageBoxButton.YesNo, MessageBoxImage.Question);
@@ -206,6 +208,7 @@ namespace e64UpgradeTool
                 // OK on the last box always reports success.
                 if (context.verifyVersion)
                 {
+                    context.verifyVersion = false;
                     byte[] v = context.Version;
 
                     if (!context.versionValid)

@@ -301,22 +301,21 @@ namespace e64UpgradeTool
                 {
                     try
                     {
-                        Stream instream = thisAssembly.GetManifestResourceStream(names[i]);
+                        using (Stream instream = thisAssembly.GetManifestResourceStream(names[i]))
+                        {
+                            int p = names[i].LastIndexOf('.');
+                            p = names[i].LastIndexOf('.', p - 1);
+                            string outfile = upgradePath + "\\" + names[i].Substring(p + 1);
 
-                        int p = names[i].LastIndexOf('.');
-                        p = names[i].LastIndexOf('.', p - 1);
-                        string outfile = upgradePath + "\\" + names[i].Substring(p + 1);
-
-                        // CreateNew throws if the file already exists; the catch then skips it and
-                        // the existing file is kept.
-                        FileStream outstream = File.Open(outfile, FileMode.CreateNew);
-
-                        int n;
-                        while ((n = instream.Read(buffer, 0, 4096)) > 0)
-                            outstream.Write(buffer, 0, n);
-
-                        outstream.Close();
-                        instream.Close();
+                            // CreateNew throws if the file already exists; the catch then skips it
+                            // and the existing file is kept.
+                            using (FileStream outstream = File.Open(outfile, FileMode.CreateNew))
+                            {
+                                int n;
+                                while ((n = instream.Read(buffer, 0, 4096)) > 0)
+                                    outstream.Write(buffer, 0, n);
+                            }
+                        }
                     }
                     catch
                     {

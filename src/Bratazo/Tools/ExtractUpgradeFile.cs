@@ -41,22 +41,21 @@ namespace Bratazo.Tools
 
 				// Package.Open needs a valid Open Packaging Conventions file; a plain zip without
 				// content types fails here.
-				Package package = Package.Open(context.UpgradeFile, FileMode.Open);
-				foreach (PackagePart part in package.GetParts())
+				using (Package package = Package.Open(context.UpgradeFile, FileMode.Open))
 				{
-					// The part URI "/fw.bin" becomes "fw.bin" in UploadPath.
-					string outfile = context.UploadPath + "\\" + part.Uri.OriginalString.Substring(1);
-					FileStream outstream = File.Open(outfile, FileMode.Create);
-					Stream instream = part.GetStream();
-
-					int n;
-					while ((n = instream.Read(buffer, 0, 0x1000)) > 0)
-						outstream.Write(buffer, 0, n);
-
-					outstream.Close();
+					foreach (PackagePart part in package.GetParts())
+					{
+						// The part URI "/fw.bin" becomes "fw.bin" in UploadPath.
+						string outfile = context.UploadPath + "\\" + part.Uri.OriginalString.Substring(1);
+						using (FileStream outstream = File.Open(outfile, FileMode.Create))
+						using (Stream instream = part.GetStream())
+						{
+							int n;
+							while ((n = instream.Read(buffer, 0, 0x1000)) > 0)
+								outstream.Write(buffer, 0, n);
+						}
+					}
 				}
-
-				package.Close();
 
 				ok = true;
 
