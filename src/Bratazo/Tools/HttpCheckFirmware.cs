@@ -45,8 +45,8 @@ namespace Bratazo.Tools
 					request.MediaType = "HTTP/1.1";
 					request.ContentType = "text/xml";
 					request.UserAgent = "UpgradeTool";
-					HttpWebResponse response1 = (HttpWebResponse)request.GetResponse();
-					receiveStream = response1.GetResponseStream();
+					response = (HttpWebResponse)request.GetResponse();
+					receiveStream = response.GetResponseStream();
 					reader = new StreamReader(receiveStream, Encoding.UTF8);		
 					string responseString = reader.ReadToEnd();
                 
@@ -71,8 +71,8 @@ namespace Bratazo.Tools
 					request.MediaType = "HTTP/1.1";
 					request.ContentType = "text/xml";
 					request.UserAgent = "UpgradeTool";
-					HttpWebResponse response2 = (HttpWebResponse)request.GetResponse();
-					receiveStream = response2.GetResponseStream();
+					response = (HttpWebResponse)request.GetResponse();
+					receiveStream = response.GetResponseStream();
 					reader = new StreamReader(receiveStream, Encoding.UTF8);		
 					string responseString = reader.ReadToEnd();
 
