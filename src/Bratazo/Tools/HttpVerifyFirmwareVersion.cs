@@ -31,10 +31,10 @@ namespace Bratazo.Tools
 			Stream receiveStream = null;
 			StreamReader reader = null;
 			bool success = false;
-			bool uploadStatus = false;
+			bool responseRead = false;
 			int Retry = 0;
 
-			while((Retry < 3) && (!(uploadStatus)) )
+			while((Retry < 3) && (!(responseRead)) )
 			{		
 				try
 				{
@@ -57,7 +57,7 @@ namespace Bratazo.Tools
 					success = context.VerifyVersion();
 					// Set only after parsing and verifying, so a version mismatch still ends the
 					// loop without a retry. Only an exception leads to another attempt.
-					uploadStatus = true;
+					responseRead = true;
 				}
 				catch(Exception)
 				{
@@ -82,7 +82,7 @@ namespace Bratazo.Tools
 					reader = null;
 				}
 								
-				if(!(uploadStatus))
+				if(!(responseRead))
 				{
 					Retry++;					
 				}
@@ -90,7 +90,7 @@ namespace Bratazo.Tools
 																					
 			// After three failed attempts, VerifyVersion still decides the result, based on a null
 			// version string.
-			if(!(uploadStatus))
+			if(!(responseRead))
 			{
 				context.VersionFromString(null);
 				success = context.VerifyVersion();
