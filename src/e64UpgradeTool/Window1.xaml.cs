@@ -86,7 +86,7 @@ namespace e64UpgradeTool
 
             // Reverses the display form: "Bacnet Siemens V1" becomes "Bacnet_Siemens_V1.zip" under
             // upgradePath. A name that really contains a space would not round-trip.
-            string upgrade = (string)comboBox1.SelectedItem.ToString().Replace(' ', '_');
+            string upgrade = comboBox1.SelectedItem.ToString().Replace(' ', '_');
 
             try
             {
@@ -111,7 +111,7 @@ namespace e64UpgradeTool
         /// Polls the worker. It shows progress and status, and answers pending version questions on
         /// the UI thread.
         /// </summary>
-        void dispatcherTimer_Tick(object send, EventArgs e)
+        void dispatcherTimer_Tick(object sender, EventArgs e)
         {
             string error = null;
             bool ok = true;
@@ -133,10 +133,10 @@ namespace e64UpgradeTool
             {
                 dispatcherTimer.Stop();
 
-                BitmapImage bi3 = new BitmapImage();
+                BitmapImage bitmap = new BitmapImage();
                 if (ok)
                 {
-                    bi3.StreamSource = Assembly.GetExecutingAssembly().GetManifestResourceStream(".e64UpgradeTools.Bitmap1.bmp");
+                    bitmap.StreamSource = Assembly.GetExecutingAssembly().GetManifestResourceStream(".e64UpgradeTools.Bitmap1.bmp");
                     progressBar1.Value = 0;
                     label1.Content = "";
                 }

@@ -73,9 +73,9 @@ namespace e64UpgradeTool
 
             if (uploadPath != null)
             {
-                DirectoryInfo ups = new DirectoryInfo(uploadPath);
-                if (ups.Exists)
-                    ups.Delete(true);
+                DirectoryInfo upl = new DirectoryInfo(uploadPath);
+                if (upl.Exists)
+                    upl.Delete(true);
                 uploadPath = null;
             }
         }
